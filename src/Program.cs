@@ -16,8 +16,8 @@ namespace F4Setup
 {
     static class Program
     {
-        const string ManifestUrl = "https://cdn.zallera.example/manifest-v8.json";
-        const string ClientUrl = "https://cdn.zallera.example/client.json";
+        static readonly string ManifestUrl = Environment.GetEnvironmentVariable("F4_MANIFEST_URL") ?? "https://cdn.zallera.example/manifest-v8.json";
+        static readonly string ClientUrl = Environment.GetEnvironmentVariable("F4_CLIENT_URL") ?? "https://cdn.zallera.example/client.json";
         const int ParallelDownloads = 8;
         static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "F4");
         static readonly string AppDir = Path.Combine(InstallDir, "F4.app");
@@ -25,8 +25,8 @@ namespace F4Setup
         static string _statusText = "Đang chuẩn bị...";
         static long _totalBytes, _doneBytes;
 
-        const string CdnPublicX = "ES1w5PhMDFV8x2H3tUOoreY6CiT3UvBt2IDMTI2CR4s=";
-        const string CdnPublicY = "oRApUTg0oX6rc1+wTLfM/ZWPvNzqq6nwj+TUoilr9Xg=";
+        static readonly string CdnPublicX = Environment.GetEnvironmentVariable("F4_CDN_PUBLIC_X") ?? "ES1w5PhMDFV8x2H3tUOoreY6CiT3UvBt2IDMTI2CR4s=";
+        static readonly string CdnPublicY = Environment.GetEnvironmentVariable("F4_CDN_PUBLIC_Y") ?? "oRApUTg0oX6rc1+wTLfM/ZWPvNzqq6nwj+TUoilr9Xg=";
 
         [STAThread]
         static void Main()
@@ -43,6 +43,7 @@ namespace F4Setup
             if (Application.OpenForms.Count > 0)
             {
                 var form = Application.OpenForms[0];
+                if (form.InvokeRequired) { form.BeginInvoke(new Action(form.Refresh)); return; }
                 form.Invalidate();
                 form.Update();
             }
@@ -63,6 +64,7 @@ namespace F4Setup
                 var manifest = serializer.Deserialize<Dictionary<string, object>>(await DownloadStringAsync(ManifestUrl));
 
                 var delta = await TryDeltaUpdateAsync(manifest, serializer);
+                if (delta) return;
                 var parts = ((System.Collections.IList)manifest["parts"]).Cast<Dictionary<string, object>>().ToList();
                 if (!delta)
                 {
