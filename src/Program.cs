@@ -92,10 +92,10 @@ namespace F4Setup
                                     for (int attempt = 0; attempt < 3 && !ok; attempt++)
                                     {
                                         long partDone = 0;
-                                        Action<long> onProgress = (delta) =>
+                                        Action<long> onProgress = (bytes) =>
                                         {
-                                            partDone += delta;
-                                            double p = (double)Interlocked.Add(ref _doneBytes, delta) * 100 / Math.Max(1, _totalBytes);
+                                            Interlocked.Add(ref partDone, bytes);
+                                            double p = (double)Interlocked.Add(ref _doneBytes, bytes) * 100 / Math.Max(1, _totalBytes);
                                             SetStatus(string.Format("Đang tải {0}  •  {1:0}%", name, p), 0.02 + p / 100 * 0.86);
                                         };
                                         try
@@ -472,7 +472,7 @@ namespace F4Setup
                 try
                 {
                     using (var stream = typeof(Program).Assembly.GetManifestResourceStream("F4Setup.backdrop.png"))
-                        if (stream != null) _art = Image.FromStream(stream);
+                        if (stream != null) using (var image = Image.FromStream(stream)) _art = new Bitmap(image);
                 }
                 catch { }
                 Shown += async delegate { await Program.RunAsync(this); };
