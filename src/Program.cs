@@ -440,18 +440,16 @@ namespace F4Setup
         {
             using (var client = new TimeoutWebClient { TimeoutMs = 60000 })
             {
-                DownloadProgressChangedEventHandler handler = null;
                 client.Headers[HttpRequestHeader.UserAgent] = "F4Setup/1.2";
                 if (progress != null)
                 {
                     long last = 0;
-                    handler = delegate(object s, DownloadProgressChangedEventArgs e)
+                    client.DownloadProgressChanged += delegate(object s, DownloadProgressChangedEventArgs e)
                     {
                         long delta = e.BytesReceived - last;
                         last = e.BytesReceived;
                         progress(delta);
                     };
-                    client.DownloadProgressChanged += handler;
                 }
                 await client.DownloadFileTaskAsync(url, path);
             }
