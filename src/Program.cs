@@ -424,14 +424,14 @@ namespace F4Setup
             }
             await Task.WhenAll(tasks);
 
-            using (var final = System.IO.File.Create(path))
+            using (var final = File.Create(path))
             {
                 for (int i = 0; i < chunks; i++)
                 {
                     string part = path + ".part" + i;
-                    using (var src = System.IO.File.OpenRead(part))
+                    using (var src = File.OpenRead(part))
                         src.CopyTo(final);
-                    try { System.IO.File.Delete(part); } catch { }
+                    try { File.Delete(part); } catch { }
                 }
             }
         }
@@ -524,7 +524,7 @@ namespace F4Setup
                 if (r != null)
                 {
                     r.Timeout = TimeoutMs;
-                    var http = r as System.Net.HttpWebRequest;
+                    var http = r as HttpWebRequest;
                     if (http != null)
                     {
                         http.ReadWriteTimeout = TimeoutMs;
